@@ -1,8 +1,6 @@
 using System;
 using Plugin.Sdk.Attributes;
 using Resto.Front.Api;
-using Resto.Front.Api.Attributes.JetBrains;
-using Resto.Front.Api.Data.Localization;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;

@@ -3,15 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using Awesome.Worker.Base;
 using Newtonsoft.Json;
+using Plugin.Sdk.Attributes;
+using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
 using Resto.Front.Api;
 using YooKassa.Sdk.Enums;
 using YooKassa.Sdk.Interfaces;
 using YooKassa.Sdk.Models;
+using ILogger = Serilog.ILogger;
 
 namespace YooKassa.Sdk.Services;
 
 /// <summary>Сервис отмены платежей, которые не удалось подтвердить.</summary>
+[Precreation]
 public sealed class YooKassaStuckPaymentService : BaseWorker, IYooKassaStuckPaymentService
 {
     private const string CacheKey = "stucked-payments";
@@ -20,6 +24,22 @@ public sealed class YooKassaStuckPaymentService : BaseWorker, IYooKassaStuckPaym
     private readonly IYooKassaClient _client;
     private readonly ILocalCacheService _localCache;
     private readonly IOperationService _operationService;
+
+    /// <summary>
+    /// Start in the constructor means queued sessions are retried every 30 seconds as soon as the service is created.
+    /// </summary>
+    public YooKassaStuckPaymentService(
+        ILogger logger,
+        IYooKassaClient client,
+        ILocalCacheService localCache,
+        IOperationService operationService)
+        : base(nameof(YooKassaStuckPaymentService), 30.Seconds(), logger)
+    {
+        _client = client;
+        _localCache = localCache;
+        _operationService = operationService;
+        Start();
+    }
 
     /// <summary>
     /// A session is stored once per terminal and token pair; duplicates are ignored.

@@ -1,0 +1,8 @@
+namespace YooKassa.Sdk.Interfaces
+{
+    public interface IYooKassaViewService
+    {
+        bool ShowPaymentConfirmView();
+        string ShowScanRequestHandlingView();
+    }
+}
