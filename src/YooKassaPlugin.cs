@@ -5,6 +5,8 @@ using Autofac;
 using Clients.General.HttpClient;
 using Clients.General.HttpClient.Interfaces;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Services;
@@ -48,7 +50,9 @@ namespace YooKassa.Sdk
             builder.RegisterInstance(Log.Logger).As<ILogger>().ExternallyOwned();
             builder.RegisterInstance(PluginContext.Operations).As<IOperationService>().ExternallyOwned();
             builder.RegisterInstance(PluginContext.Operations.GetCredentials()).As<ICredentials>().ExternallyOwned();
-            builder.RegisterType<CachingService>().As<IAppCache>().SingleInstance();
+            // A cache of its own: CachingService's default cache is shared by the whole process.
+            builder.Register(_ => new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions()))))
+                .As<IAppCache>().SingleInstance();
             // Read on every resolve: the client's Func<YooKassaConfig> applies changed settings to the next request.
             var configPath = Path.Combine(folder, "YooKassaConfig.json");
             builder.Register(_ => File.Exists(configPath)

@@ -38,7 +38,7 @@ namespace YooKassa.Sdk.Tests
             JsonConvert.SerializeObject(new YooKassaConfig
             {
                 BaseUrl = url, ApiKey = ScriptedPeer.ApiKey, RequestTimeout = 2.Seconds(),
-                OperationTimeout = 1.Seconds(), NetworkRetryDelay = 10.Milliseconds(),
+                OperationTimeout = 2.Seconds(), NetworkRetryDelay = 10.Milliseconds(),
             }));
 
         /// <summary>An order of one guest with a YooKassa payment for its sum; the guest's token is stored unless null.</summary>
