@@ -14,8 +14,6 @@ namespace YooKassa.Sdk.Tests
     /// <summary>The jobs through YooKassaPlugin on the in-memory iikoFront, the API played by a scripted peer.</summary>
     public sealed class PluginJobTests : IDisposable
     {
-        private const string InProcess = "{\"status\":0,\"poll_interval_seconds\":1}";
-        private const string Paid = "{\"status\":1,\"poll_interval_seconds\":null}";
         private readonly PluginHost _host = new();
 
         [Fact]
@@ -46,7 +44,7 @@ namespace YooKassa.Sdk.Tests
         [Fact]
         public void Pay_succeeds_once_the_payment_is_paid()
         {
-            _host.Peer.Answer(202, InProcess).Answer(200, Paid);
+            _host.Peer.Answer(202, ScriptedPeer.InProcess).Answer(200, ScriptedPeer.Paid);
             var (order, payment) = _host.Order(1500m);
             _host.Pay(order, payment);
             var create = _host.Peer.Received[0].Body;
@@ -150,7 +148,7 @@ namespace YooKassa.Sdk.Tests
         [Fact]
         public void A_payment_still_in_process_when_the_wait_ends_is_queued_for_cancellation()
         {
-            _host.Peer.Answer(202, InProcess).Answer(200, InProcess, times: 4);
+            _host.Peer.Answer(202, ScriptedPeer.InProcess).Answer(200, ScriptedPeer.InProcess, times: 4);
             var (order, payment) = _host.Order(100m);
             Assert.Equal("Не удалось подтвердить оплату за отведённое время.", Assert.Throws<PaymentActionFailedException>(() => _host.Pay(order, payment)).Message);
 

@@ -17,6 +17,8 @@ namespace YooKassa.Sdk.Tests
     internal sealed class ScriptedPeer : IDisposable
     {
         public const string ApiKey = "test-key";
+        public const string InProcess = "{\"status\":0,\"poll_interval_seconds\":1}";
+        public const string Paid = "{\"status\":1,\"poll_interval_seconds\":null,\"amount\":\"10.00\"}";
         private readonly HttpListener _listener = new();
         private readonly ConcurrentQueue<(int Status, string Body)> _answers = new();
         private readonly ConcurrentQueue<(string Path, JObject Body, string ApiKey)> _received = new();

@@ -15,8 +15,6 @@ namespace YooKassa.Sdk.Tests
     /// <summary>YooKassaClient through the real HTTP client against a scripted peer.</summary>
     public sealed class YooKassaClientTests : IDisposable
     {
-        private const string InProcess = "{\"status\":0,\"poll_interval_seconds\":1}";
-        private const string Paid = "{\"status\":1,\"poll_interval_seconds\":null,\"amount\":\"10.00\"}";
         private readonly ScriptedPeer _peer = new();
         private readonly YooKassaConfig _config = new() { ApiKey = ScriptedPeer.ApiKey, OperationTimeout = 1.Seconds(), NetworkRetryDelay = 10.Milliseconds() };
         private readonly YooKassaClient _client;
@@ -31,7 +29,7 @@ namespace YooKassa.Sdk.Tests
         [Fact]
         public async Task Creation_posts_the_request_and_reads_the_status()
         {
-            _peer.Answer(202, InProcess);
+            _peer.Answer(202, ScriptedPeer.InProcess);
             var response = await _client.CreatePaymentAsync(_request);
             Assert.True(response.IsSuccess);
             Assert.Equal(ApiPaymentStatus.InProcess, response.Status);
@@ -44,7 +42,7 @@ namespace YooKassa.Sdk.Tests
         [Fact]
         public async Task A_500_is_retried_three_times_at_most()
         {
-            _peer.Answer(500, times: 2).Answer(200, Paid);
+            _peer.Answer(500, times: 2).Answer(200, ScriptedPeer.Paid);
             Assert.Equal(ApiPaymentStatus.Paid, (await _client.GetStatusAsync(_request)).Status);
             Assert.Equal(3, _peer.Received.Length);
 
@@ -81,7 +79,7 @@ namespace YooKassa.Sdk.Tests
         [Fact]
         public async Task A_body_that_breaks_the_status_rules_fails()
         {
-            _peer.Answer(200, "{\"status\":2,\"poll_interval_seconds\":5}").Answer(200, "{\"amount\":\"1.00\"}").Answer(202, Paid);
+            _peer.Answer(200, "{\"status\":2,\"poll_interval_seconds\":5}").Answer(200, "{\"amount\":\"1.00\"}").Answer(202, ScriptedPeer.Paid);
             foreach (var _ in Enumerable.Range(0, 2))
             {
                 var response = await _client.GetStatusAsync(_request);
@@ -97,7 +95,7 @@ namespace YooKassa.Sdk.Tests
         public async Task Waiting_polls_until_a_final_status()
         {
             _config.OperationTimeout = 5.Seconds();
-            _peer.Answer(202, InProcess).Answer(200, InProcess).Answer(200, Paid);
+            _peer.Answer(202, ScriptedPeer.InProcess).Answer(200, ScriptedPeer.InProcess).Answer(200, ScriptedPeer.Paid);
             var response = await _client.WaitForStatusAsync(_request, await _client.CreatePaymentAsync(_request));
             Assert.True(response.IsSuccess);
             Assert.Equal(ApiPaymentStatus.Paid, response.Status);
@@ -108,7 +106,7 @@ namespace YooKassa.Sdk.Tests
         [Fact]
         public async Task Waiting_times_out_after_the_operation_timeout()
         {
-            _peer.Answer(202, InProcess).Answer(200, InProcess, times: 5);
+            _peer.Answer(202, ScriptedPeer.InProcess).Answer(200, ScriptedPeer.InProcess, times: 5);
             var current = await _client.CreatePaymentAsync(_request);
             var response = await _client.WaitForStatusAsync(_request, current);
             Assert.False(response.IsSuccess);
