@@ -113,6 +113,10 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
                 EntityModifiedHelper
                     .RetryIfEntityModified(() =>
                     {
+                        // Re-read on every attempt so a retry after a concurrent change works on the
+                        // current version.
+                        order = operationService.GetOrderById(order.Id);
+                        payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
                         operationService.DeletePaymentItem(payment, order, _credentials);
                     }, 3);
                 // Re-read so the remainder below counts payments as they stand after the deletion.

@@ -1,6 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Autofac;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Data.Organization;
+using Resto.Front.Api.Data.Payments;
+using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Exceptions;
 using Xunit;
 using YooKassa.Sdk.Enums;
@@ -185,6 +191,11 @@ namespace YooKassa.Sdk.Tests
             var (order, _) = _host.Order(100m, token: null);
             _host.Front.NavigateToPaymentScreen(order);
             Assert.Empty(order.Payments);
+
+            // Another terminal changes the order as the deletion is submitted: the retry reads it again.
+            (order, _) = _host.Order(100m, token: null);
+            _host.Container.Resolve<IYooKassaPaymentService>().AddPayment(order, new ChangedOnceFront(_host.Front));
+            Assert.Empty(order.Payments);
         }
 
         private void Cancel(Guid? orderId) => _host.Processor.EmergencyCancelPayment(100m, orderId, _host.PaymentType.Id, Guid.NewGuid(), null, null, null, null, null);
@@ -192,6 +203,38 @@ namespace YooKassa.Sdk.Tests
         private void Refund(Guid? orderId) => _host.Processor.ReturnPayment(100m, orderId, _host.PaymentType.Id, Guid.NewGuid(), null, null, null, null, null);
 
         public void Dispose() => _host.Dispose();
+
+        /// <summary>The host as another terminal changes the order at the first deletion: an order read before that is outdated until read again.</summary>
+        private sealed class ChangedOnceFront : IOperationService
+        {
+            private readonly IOperationService _front;
+            private bool _changed, _outdated;
+            public ChangedOnceFront(IOperationService front) => _front = front;
+
+            public IOrder TryGetOrderById(Guid orderId)
+            {
+                _outdated = false;
+                return _front.TryGetOrderById(orderId);
+            }
+
+            public void DeletePaymentItem(IPaymentItem paymentItem, IOrder order, ICredentials credentials)
+            {
+                if (!_changed) _changed = _outdated = true;
+                if (_outdated) throw new EntityModifiedException("The order was changed on another terminal.");
+                _front.DeletePaymentItem(paymentItem, order, credentials);
+            }
+
+            public ICredentials GetCredentials() => _front.GetCredentials();
+            public ITerminal GetHostTerminal() => _front.GetHostTerminal();
+            public ITerminalsGroup GetHostTerminalsGroup() => _front.GetHostTerminalsGroup();
+            public IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool includeOtherGroups) => _front.GetOrders(includeDeleted, includeOtherGroups);
+            public string TryGetOrderExternalDataByKey(IOrder order, string key) => _front.TryGetOrderExternalDataByKey(order, key);
+            public IReadOnlyList<IPaymentType> GetPaymentTypes() => _front.GetPaymentTypes();
+            public string GetPaymentSystemKey(IPaymentType paymentType) => _front.GetPaymentSystemKey(paymentType);
+            public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor) => _front.RegisterPaymentSystem(paymentProcessor);
+            public IEditSession CreateEditSession() => _front.CreateEditSession();
+            public void SubmitChanges(IEditSession editSession, ICredentials credentials) => _front.SubmitChanges(editSession, credentials);
+        }
 
         /// <summary>The confirm window is WPF: this answers in its place.</summary>
         private sealed class AnsweringViewService : IYooKassaViewService
