@@ -67,8 +67,8 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
     {
         return _appCache.GetOrAdd(nameof(GetYooKassaPaymentType), entry =>
         {
-            var response = _operationService.GetPaymentTypes().FirstOrDefault(item => _operationService.GetPaymentSystemKey(item) == "YooKassaPayment");
-            if (response == null)
+            var paymentType = _operationService.GetPaymentTypes().FirstOrDefault(item => _operationService.GetPaymentSystemKey(item) == "YooKassaPayment");
+            if (paymentType == null)
             {
                 entry.AbsoluteExpirationRelativeToNow = 1.Milliseconds();
                 _logger.WithoutSentry().Warning("На ключ {Key} не настроен тип оплаты.", "YooKassaPayment");
@@ -76,16 +76,16 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
             else
             {
                 entry.AbsoluteExpirationRelativeToNow = 4.Hours();
-                _logger.WithoutSentry().Warning("Тип оплаты {Name} успешно обновлен в памяти.", response.Name);
+                _logger.WithoutSentry().Warning("Тип оплаты {Name} успешно обновлен в памяти.", paymentType.Name);
             }
-            return response;
+            return paymentType;
         })!;
     }
 
     /// <summary>
     /// Total already paid on this order with the YooKassa type; zero when the type is not set up.
     /// </summary>
-    private decimal GetPaymentCount(IOrder order)
+    private decimal GetPaidSum(IOrder order)
     {
         var paymentType = GetYooKassaPaymentType();
         if (paymentType == null) return decimal.Zero;
@@ -100,14 +100,14 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
     /// </summary>
     public void AddPayment(IOrder order, IOperationService operationService)
     {
-        var paid = GetPaymentCount(order);
+        var paid = GetPaidSum(order);
         if (paid > decimal.Zero)
         {
             // Only reached when a YooKassa payment exists, so the type and a matching payment are
             // present.
             order = operationService.GetOrderById(order.Id);
-            var pointsType = GetYooKassaPaymentType();
-            var payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
+            var paymentType = GetYooKassaPaymentType();
+            var payment = order.Payments.First(item => item.Type.Id == paymentType.Id);
             try
             {
                 EntityModifiedHelper
@@ -116,7 +116,7 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
                         // Re-read on every attempt so a retry after a concurrent change works on the
                         // current version.
                         order = operationService.GetOrderById(order.Id);
-                        payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
+                        payment = order.Payments.First(item => item.Type.Id == paymentType.Id);
                         operationService.DeletePaymentItem(payment, order, _credentials);
                     }, 3);
                 // Re-read so the remainder below counts payments as they stand after the deletion.
@@ -168,11 +168,11 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
                 order = operationService.GetOrderById(order.Id);
 
                 var session = operationService.CreateEditSession();
-                var balance = GetYooKassaPaymentType();
+                var paymentType = GetYooKassaPaymentType();
                 const decimal startPaymentSum = decimal.Zero;
 
                 // Each attempt gets a new Guid as CustomData.
-                var payment = session.AddPaymentItem(payAmount, new ExternalPaymentItemAdditionalData { CustomData = Guid.NewGuid().ToString(), }, balance, order,
+                var payment = session.AddPaymentItem(payAmount, new ExternalPaymentItemAdditionalData { CustomData = Guid.NewGuid().ToString(), }, paymentType, order,
                     null);
                 session.ChangePaymentItemSum(payAmount, startPaymentSum, payAmount, payment, order);
                 operationService.SubmitChanges(session, _credentials);
@@ -281,7 +281,7 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
     public bool IsConfirmed(IOrder order)
     {
         // A missing or unparsable value counts as not confirmed.
-        var confirmed = bool.TryParse(_externalDataService.TryGetOrderExternalData(ConfirmedKey, order), out var response) && response;
+        var confirmed = bool.TryParse(_externalDataService.TryGetOrderExternalData(ConfirmedKey, order), out var value) && value;
         return confirmed;
     }
 

@@ -103,12 +103,12 @@ public sealed class YooKassaStuckPaymentService : BaseWorker, IYooKassaStuckPaym
                 // retried. The list is re-read because entries may have been added meanwhile.
                 lock (_cacheLock)
                 {
-                    var payments1 = GetPayments();
-                    var deletedCount = payments1.RemoveAll(item => IsSameSession(item, payment));
+                    var currentPayments = GetPayments();
+                    var deletedCount = currentPayments.RemoveAll(item => IsSameSession(item, payment));
                     if (deletedCount > 0)
                     {
                         Logger.Information("Оплата заказа {OrderId} по сессии {SessionToken} успешно удалена из памяти.", payment.OrderId, payment.SessionToken);
-                        _localCache.Insert(CacheKey, JsonConvert.SerializeObject(payments1));
+                        _localCache.Insert(CacheKey, JsonConvert.SerializeObject(currentPayments));
                     }
                 }
             }

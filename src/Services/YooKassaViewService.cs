@@ -37,9 +37,9 @@ public sealed class YooKassaViewService : IYooKassaViewService
     public string? ShowScanRequestHandlingView()
     {
         string? scanValue = null;
-        void OnPaymentChoice(string? value) => scanValue = value;
+        void OnScanValue(string? value) => scanValue = value;
         _dialogService.ShowDialog<ScanHandlingViewModel>(ProcessAttachingType.ProcessActiveWindow, returnAs: null,
-            new NamedParameter("scanValue", (System.Action<string?>)OnPaymentChoice));
+            new NamedParameter("scanValue", (System.Action<string?>)OnScanValue));
         return scanValue;
     }
 }
