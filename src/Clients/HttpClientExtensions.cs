@@ -14,7 +14,7 @@ namespace YooKassa.Sdk.Clients
         /// </summary>
         public static bool IsResponseMissing<T>(this Response<T> response) where T : class
             => response.StatusCode == HttpStatusCode.InternalServerError
-                || (response.StatusCode == (HttpStatusCode)0 && response.Exception is HttpRequestException or OperationCanceledException or System.Net.WebException or TimeoutException);
+                || (response.StatusCode == 0 && response.Exception is HttpRequestException or OperationCanceledException or WebException or TimeoutException);
     }
 
     public sealed class YooKassaApiException : Exception

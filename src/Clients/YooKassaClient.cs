@@ -15,7 +15,6 @@ using Plugin.Sdk.Extensions;
 using Polly;
 using Polly.Retry;
 using YooKassa.Sdk.Models;
-using YooKassa.Sdk;
 using YooKassa.Sdk.Enums;
 using YooKassa.Sdk.Helpers;
 using YooKassa.Sdk.Interfaces;
@@ -53,7 +52,7 @@ namespace YooKassa.Sdk.Clients
         /// serialized. Null passes through and is rejected in SendAsync.
         /// </summary>
         public Task<PaymentResponse> GetStatusAsync(BaseRequest request, CancellationToken token = default)
-            => SendAsync((Payments + "status/"),
+            => SendAsync(Payments + "status/",
                 request == null ? null : new BaseRequest(request.SessionToken, request.TerminalId), token,
                 HttpStatusCode.OK);
 
@@ -62,10 +61,10 @@ namespace YooKassa.Sdk.Clients
         /// that code.
         /// </summary>
         public Task<PaymentResponse> CompleteAsync(CompletePaymentRequest request, CancellationToken token = default)
-            => SendAsync((Payments + "complete/"), request, token, HttpStatusCode.NoContent);
+            => SendAsync(Payments + "complete/", request, token, HttpStatusCode.NoContent);
 
         public Task<PaymentResponse> RefundAsync(BaseRequest request, CancellationToken token = default)
-            => SendAsync((Payments + "refund/"),
+            => SendAsync(Payments + "refund/",
                 request == null ? null : new BaseRequest(request.SessionToken, request.TerminalId), token,
                 HttpStatusCode.NoContent); 
 
@@ -87,7 +86,7 @@ namespace YooKassa.Sdk.Clients
                 token.ThrowIfCancellationRequested();
                 if (current == null) throw new ArgumentNullException(nameof(current));
                 var waitTimeout = current.PollingWindow > 0
-                    ? (Math.Max(20, current.PollingWindow.Value)).Seconds()
+                    ? Math.Max(20, current.PollingWindow.Value).Seconds()
                     : Configuration.OperationTimeout > TimeSpan.Zero
                         ? Configuration.OperationTimeout
                         : 90.Seconds();
@@ -155,7 +154,7 @@ namespace YooKassa.Sdk.Clients
                 });
 
                 var retryPolicy = Policy
-                    .HandleResult<Response<YooKassa.Sdk.Models.PaymentResponse>>(result =>
+                    .HandleResult<Response<PaymentResponse>>(result =>
                         (result.IsResponseMissing() || result.StatusCode == HttpStatusCode.InternalServerError) &&
                         !token.IsCancellationRequested)
                     .WaitAndRetryAsync(
@@ -164,9 +163,8 @@ namespace YooKassa.Sdk.Clients
 
                 await retryPolicy.ExecuteAsync(async cancellationToken =>
                 { 
-                    var responseResult = await client.ExecuteAsync<YooKassa.Sdk.Models.PaymentResponse>(request, cancellationToken)
+                    response = await client.ExecuteAsync<PaymentResponse>(request, cancellationToken)
                         .ConfigureAwait(false);
-                    response = responseResult;
                     return response;
                 }, token).ConfigureAwait(false);
                 // Once retries run out, the last response is still read, so a final 500 comes back

@@ -4,7 +4,6 @@ using YooKassa.Sdk.Enums;
 namespace YooKassa.Sdk.Models
 {
     using Newtonsoft.Json;
-    using System;
 
     public class CompletePaymentRequest : BaseRequest
     {

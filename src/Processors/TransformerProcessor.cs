@@ -31,8 +31,7 @@ namespace YooKassa.Sdk.Processors
                 var transformer = _transformers.FirstOrDefault(t => t.CanProcess(input))
                                   ?? throw new InvalidOperationException("Unknown QR payload");
                 var parsed = transformer.Convert(input);
-                var result = transformer.Revert(parsed);
-                return result;
+                return transformer.Revert(parsed);
             }
             catch (Exception e)
             {

@@ -67,11 +67,11 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
     {
         return _appCache.GetOrAdd(nameof(GetYooKassaPaymentType), entry =>
         {
-            var paymentType = _operationService.GetPaymentTypes().FirstOrDefault(item => _operationService.GetPaymentSystemKey(item) == "YooKassaPayment");
+            var paymentType = _operationService.GetPaymentTypes().FirstOrDefault(item => _operationService.GetPaymentSystemKey(item) == YooKassaPaymentProcessor.Key);
             if (paymentType == null)
             {
                 entry.AbsoluteExpirationRelativeToNow = 1.Milliseconds();
-                _logger.WithoutSentry().Warning("На ключ {Key} не настроен тип оплаты.", "YooKassaPayment");
+                _logger.WithoutSentry().Warning("На ключ {Key} не настроен тип оплаты.", YooKassaPaymentProcessor.Key);
             }
             else
             {
@@ -90,8 +90,7 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
         var paymentType = GetYooKassaPaymentType();
         if (paymentType == null) return decimal.Zero;
 
-        var paid = order.Payments.Where(item => item.Type.Id == paymentType.Id).Sum(item => item.Sum);
-        return paid;
+        return order.Payments.Where(item => item.Type.Id == paymentType.Id).Sum(item => item.Sum);
     }
 
     /// <summary>
@@ -143,7 +142,7 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
 
         order = operationService.GetOrderById(order.Id);
         // Remainder left unpaid, e.g. ResultSum 1000 with 300 already paid gives 700.
-        var payAmount = (order.ResultSum - order.Payments.Sum(x => x.Sum));
+        var payAmount = order.ResultSum - order.Payments.Sum(x => x.Sum);
         _logger.Information("Для покрытия платежом YooKassa обнаружена сумма {Sum}", payAmount);
 
         // Zero or overpaid: nothing for YooKassa to cover.
@@ -281,8 +280,7 @@ public sealed class YooKassaPaymentService : IYooKassaPaymentService
     public bool IsConfirmed(IOrder order)
     {
         // A missing or unparsable value counts as not confirmed.
-        var confirmed = bool.TryParse(_externalDataService.TryGetOrderExternalData(ConfirmedKey, order), out var value) && value;
-        return confirmed;
+        return bool.TryParse(_externalDataService.TryGetOrderExternalData(ConfirmedKey, order), out var value) && value;
     }
 
     /// <summary>

@@ -66,7 +66,7 @@ namespace YooKassa.Sdk.Workers
                     Logger.Information(
                         "[{WorkerName}] Заказы подлежащие подтверждению: {Orders}",
                         nameof(ConfirmationWorker),
-                        orders.Select(x => $"{x.Number.ToString()}:{x.Id.ToString()}"));
+                        orders.Select(x => $"{x.Number}:{x.Id}"));
 
                     orders.ForEach(
                         o =>

@@ -48,7 +48,7 @@ namespace YooKassa.Sdk.Wpf.ViewModels
         /// <summary>
         /// Подписка на получение сигнала.
         /// </summary>
-        public void Activate(System.Reactive.Disposables.CompositeDisposable disposables)
+        public void Activate(CompositeDisposable disposables)
         {
             // Commands stay null until the view calls Activate, and are disposed with the
             // activation scope.
