@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using Autofac;
 using Plugin.Sdk.Wpf.Enums;
 using Plugin.Sdk.Wpf.Interfaces;
