@@ -22,7 +22,7 @@ namespace YooKassa.Sdk.Helpers
                         .Information(
                             "Получен EntityModifiedException. Попытка {RetryAttempt} выполнить метод не удалась, ошибка: {ErrorMessage}",
                             retryAttempt, ex.Message);
-                }).Execute(() => actionToExecute());
+                }).Execute(actionToExecute);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace YooKassa.Sdk.Processors
         /// <summary>
         /// Once set by Register, replaces Key as both the system key and the display name.
         /// </summary>
-        private string CustomKey = null;
+        private string _customKey = null;
 
         private readonly ILogger _logger;
         private readonly IYooKassaPaymentService _paymentService;
@@ -35,8 +35,8 @@ namespace YooKassa.Sdk.Processors
 
         private readonly IOperationService _operationService;
 
-        public string PaymentSystemKey => CustomKey ?? Key;
-        public string PaymentSystemName => CustomKey ?? Key;
+        public string PaymentSystemKey => _customKey ?? Key;
+        public string PaymentSystemName => _customKey ?? Key;
 
         public YooKassaPaymentProcessor(
             ILogger logger,
@@ -56,13 +56,13 @@ namespace YooKassa.Sdk.Processors
 
         /// <summary>
         /// Returns null when registration fails. License restrictions and other errors are logged,
-        /// not thrown. CustomKey is assigned first so PaymentSystemKey already returns it when the
+        /// not thrown. The custom key is assigned first so PaymentSystemKey already returns it when the
         /// processor is passed to RegisterPaymentSystem.
         /// </summary>
         public IDisposable Register(string customKey = null)
         {
             IDisposable registrationToken = null;
-            CustomKey = customKey;
+            _customKey = customKey;
 
             try
             {
